@@ -701,7 +701,15 @@ namespace MOVFilePlayer
 
         private void homepageToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            Process.Start("http://www.media-viewer.example");
+            // Mono cannot hand an address to the desktop, so on Unix it goes to xdg-open.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                Process.Start("xdg-open", "http://www.media-viewer.example");
+            }
+            else
+            {
+                Process.Start("http://www.media-viewer.example");
+            }
         }
 
         private void aboutToolStripMenuItem_Click(object sender, EventArgs e)
