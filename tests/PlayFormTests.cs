@@ -23,7 +23,7 @@ namespace MOVFilePlayer.Tests
             Assert.False(Get<PictureBox>(form, "pausePictureBox").Visible);
             Assert.Equal("00:00:00.00", Get<Label>(form, "timeLabel").Text);
             Assert.Equal("00:00:00.00", Get<Label>(form, "durationLabel").Text);
-            Assert.Null(Get<IDiskPlayer>(form, "m_player"));
+            Assert.Null(Player(form));
         }
 
         private static IDiskPlayer Player(PlayForm form)
@@ -49,7 +49,6 @@ namespace MOVFilePlayer.Tests
         {
             Run((form, dialogs) =>
             {
-                Pause(0.5);
                 AssertClosed(form);
                 Assert.NotNull(Get<PictureBox>(form, "logoPictureBox").Image);
                 Assert.NotNull(Get<object>(form, "m_factory"));
@@ -76,7 +75,7 @@ namespace MOVFilePlayer.Tests
                 OpenSample(form, dialogs);
                 Click(form, "exitToolStripMenuItem");
                 Assert.True(form.IsDisposed);
-                Assert.Null(Get<IDiskPlayer>(form, "m_player"));
+                Assert.Null(Player(form));
             });
         }
 
@@ -146,7 +145,7 @@ namespace MOVFilePlayer.Tests
                 WaitFor(() => play.Visible && Get<TrackBar>(form, "trackBar").Value == 100, "the end to show");
                 Assert.Equal(Get<Label>(form, "durationLabel").Text, Get<Label>(form, "timeLabel").Text);
                 // Without Loop Playback nothing restarts by itself.
-                Pause(1.5);
+                Wait(1.5);
                 Assert.Same(ended, Player(form));
 
                 Key(form, 'p');
@@ -245,7 +244,7 @@ namespace MOVFilePlayer.Tests
             {
                 OpenSample(form, dialogs);
                 WaitFor(() => Get<Panel>(form, "playPanel").Width == 320, "the window sized to the video");
-                Pause(0.5);
+                Wait(0.5);
                 Rectangle bounds = form.Bounds;
                 var menuStrip = Get<MenuStrip>(form, "menuStrip");
 
@@ -304,7 +303,7 @@ namespace MOVFilePlayer.Tests
                     Click(form, "homepageToolStripMenuItem");
                     WaitFor(() => File.Exists(given) && File.ReadAllText(given) != "", "xdg-open to run");
                     Assert.Equal("http://www.media-viewer.example", File.ReadAllText(given).Trim());
-                    Pause(0.5);
+                    Wait(0.5);
                     Assert.True(form.Visible);
                 });
             }

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
-using MOVFilePlayer;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -73,7 +72,7 @@ namespace MOVFilePlayer.Tests
             }
         }
 
-        public static void Pause(double seconds)
+        public static void Wait(double seconds)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
             while (DateTime.Now < end)
