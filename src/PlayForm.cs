@@ -86,8 +86,8 @@ namespace MOVFilePlayer
                     "--disable-screensaver",
                     "--plugin-path=./plugins"
                 };
-                // A failure here shows an error and closes the form. The return skips the icon
-                // setup below.
+                // A failure here shows an error and closes the form once it has loaded. The return
+                // skips the icon setup below.
                 m_factory = new MediaPlayerFactory(args, false, false);
                 UISync.Init(this);
             }
@@ -95,7 +95,7 @@ namespace MOVFilePlayer
             {
                 MessageBox.Show("Failed to init VLC.", "Error",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
-                Close();
+                Load += (sender, e) => Close();
                 return;
             }
 
@@ -316,6 +316,7 @@ namespace MOVFilePlayer
                 try
                 {
                     m_player.Stop();
+                    m_player.Dispose();
                     m_player = null;
                 }
                 catch

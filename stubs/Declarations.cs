@@ -37,7 +37,7 @@ namespace Declarations
 
 namespace Declarations.Players
 {
-    public interface IDiskPlayer
+    public interface IDiskPlayer : IDisposable
     {
         IMediaPlayerEvents Events { get; }
         IntPtr WindowHandle { set; }

@@ -129,6 +129,11 @@ namespace Implementation
             m_player.Stop();
         }
 
+        public void Dispose()
+        {
+            m_player.Dispose();
+        }
+
         public void ToggleMute()
         {
             m_player.ToggleMute();

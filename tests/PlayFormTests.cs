@@ -57,6 +57,29 @@ namespace MOVFilePlayer.Tests
         }
 
         [Fact]
+        public void StartEndsCleanlyWhenLibVlcFailsToLoad()
+        {
+            // An empty libvlc.so found first stands for a player library that cannot be loaded.
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "no-libvlc");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(System.IO.Path.Combine(dir, "libvlc.so"), "");
+            var start = new ProcessStartInfo("mono", "\"" + Ui.Path("MOVFilePlayer.exe") + "\"") { UseShellExecute = false };
+            start.EnvironmentVariables["LD_LIBRARY_PATH"] = dir;
+            using (Process player = Process.Start(start))
+            {
+                // Clicks OK on the "Failed to init VLC." message box.
+                Process.Start("timeout", "30 xdotool search --sync --name ^OK$ mousemove --window %1 5 5 click 1").WaitForExit();
+                bool ended = player.WaitForExit(30000);
+                if (!ended)
+                {
+                    player.Kill();
+                }
+                Assert.True(ended, "the program did not end");
+                Assert.Equal(0, player.ExitCode);
+            }
+        }
+
+        [Fact]
         public void AboutShowsMessage()
         {
             Run((form, dialogs) =>
