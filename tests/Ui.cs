@@ -135,6 +135,9 @@ namespace MOVFilePlayer.Tests
 
         public Dialogs()
         {
+            // Mono's file dialog may start in the desktop folder; while that folder is missing it
+            // answers Open with a message of its own and stays open.
+            System.IO.Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
             timer.Tick += Answer;
             timer.Start();
         }
