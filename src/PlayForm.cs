@@ -79,7 +79,7 @@ namespace MOVFilePlayer
                 string[] args =
                 {
                     "-I",
-                    "dumy",
+                    "dummy",
                     "--ignore-config",
                     "--no-osd",
                     "--no-sub-autodetect-file",
