@@ -225,8 +225,8 @@ namespace MOVFilePlayer
                     {
                         if (size.Width > workWidth || size.Height > workHeight)
                         {
-                            float scaleX = (float)workWidth / (float)size.Width;
-                            float scaleY = (float)workHeight / (float)size.Height;
+                            float scaleX = (float)workWidth / size.Width;
+                            float scaleY = (float)workHeight / size.Height;
 
                             // The smaller scale wins, so the video keeps its aspect ratio. For
                             // example, a 1920x1080 video with 1280x650 of room gives scaleX 0.667
@@ -234,12 +234,12 @@ namespace MOVFilePlayer
                             if (scaleY > scaleX)
                             {
                                 size.Width  = workWidth;
-                                size.Height = (int)((float)size.Height * scaleX);
+                                size.Height = (int)(size.Height * scaleX);
                             }
                             else
                             {
                                 size.Height = workHeight;
-                                size.Width  = (int)((float)size.Width * scaleY);
+                                size.Width  = (int)(size.Width * scaleY);
                             }
                         }
                     }
@@ -780,8 +780,8 @@ namespace MOVFilePlayer
                 float nPercentW = 0;
                 float nPercentH = 0;
 
-                nPercentW = ((float)newWidth / (float)sourceWidth);
-                nPercentH = ((float)newHeight / (float)sourceHeight);
+                nPercentW = (float)newWidth / sourceWidth;
+                nPercentH = (float)newHeight / sourceHeight;
 
                 if (nPercentH < nPercentW)
                 {
