@@ -410,7 +410,7 @@ namespace MOVFilePlayer
             {
                 MessageBox.Show("Failed to play video.", "Error",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
-                return false; ;
+                return false;
             }
         }
 
